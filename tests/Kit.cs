@@ -35,6 +35,16 @@ namespace IxbeTix.BoothLibraryUnity.Tests
         public string DatabasePath => BoothCatalogReader.DefaultPath;
         public readonly EditorHost.Host Host;
 
+        /// <summary>Another Unity project of the same user, as the Editor opens it.</summary>
+        public EditorHost.Host OpenProject(string directory)
+        {
+            foreach (var window in Resources.FindObjectsOfTypeAll<EditorWindow>()) window.Close();
+            Reset(typeof(AssetLinkStore), "state", "folderProducts", "wholeFolderOwnership");
+            Reset(typeof(FolderLinkStore), "current");
+            Reset(typeof(ImportSetup), "state");
+            return new EditorHost.Host(directory);
+        }
+
         public Kit(bool active = true)
         {
             UnityStandIn.MainLoop.Wait(TimeSpan.FromSeconds(5));
@@ -86,22 +96,22 @@ namespace IxbeTix.BoothLibraryUnity.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             if (File.Exists(path)) File.Delete(path);
             var sql = new StringBuilder(File.ReadAllText(Path.Combine(RepoRoot, "stubs", "BoothLibraryManager", "schema.sql")));
-            if (!optionalTables) sql.AppendLine("DROP TABLE shops; DROP TABLE lists; DROP TABLE list_items;");
+            if (!optionalTables) sql.AppendLine("DROP TABLE shops; DROP TABLE overwritten_booth_items; DROP TABLE sub_categories;");
             string Text(string value) => value == null ? "NULL" : "'" + value.Replace("'", "''") + "'";
             sql.AppendLine("INSERT INTO preferences VALUES (X'" + Convert.ToHexString(Encoding.Unicode.GetBytes(Library)) + "');");
             var parents = products.Select(p => p.parent).Where(p => p != null).Distinct().ToList();
             var subs = products.Where(p => p.sub != null).Select(p => (p.parent, p.sub)).Distinct().ToList();
             var lists = products.SelectMany(p => p.lists).Distinct().ToList();
             foreach (var parent in parents) sql.AppendLine($"INSERT INTO parent_categories VALUES ({parents.IndexOf(parent) + 1}, {Text(parent)});");
-            foreach (var sub in subs) sql.AppendLine($"INSERT INTO sub_categories VALUES ({subs.IndexOf(sub) + 1}, {Text(sub.sub)}, {parents.IndexOf(sub.parent) + 1});");
-            if (optionalTables) foreach (var list in lists) sql.AppendLine($"INSERT INTO lists VALUES ({lists.IndexOf(list) + 1}, {Text(list)});");
+            if (optionalTables) foreach (var sub in subs) sql.AppendLine($"INSERT INTO sub_categories VALUES ({subs.IndexOf(sub) + 1}, {Text(sub.sub)}, {parents.IndexOf(sub.parent) + 1});");
+            foreach (var list in lists) sql.AppendLine($"INSERT INTO lists VALUES ({lists.IndexOf(list) + 1}, {Text(list)});");
             foreach (var p in products)
             {
-                int sub = subs.IndexOf((p.parent, p.sub)) + 1;
+                int sub = optionalTables ? subs.IndexOf((p.parent, p.sub)) + 1 : 0;
                 sql.AppendLine($"INSERT INTO booth_items VALUES ({p.id}, {Text(p.name)}, {Text(p.thumb)}, {Text(p.shop)}, {(sub == 0 ? "NULL" : sub.ToString())}, {(p.adult ? 1 : 0)});");
                 if (p.shop != null && optionalTables) sql.AppendLine($"INSERT OR IGNORE INTO shops VALUES ({Text(p.shop)}, {Text(p.shop + " shop")});");
                 foreach (var tag in p.tags) sql.AppendLine($"INSERT INTO booth_item_tag_relations VALUES ({p.id}, {Text(tag)});");
-                if (optionalTables) foreach (var list in p.lists) sql.AppendLine($"INSERT INTO list_items VALUES ({lists.IndexOf(list) + 1}, 'b{p.id}');");
+                foreach (var list in p.lists) sql.AppendLine($"INSERT INTO list_items VALUES ({lists.IndexOf(list) + 1}, 'b{p.id}');");
             }
             var process = Process.Start(new ProcessStartInfo("sqlite3", "\"" + path + "\"") { RedirectStandardInput = true, RedirectStandardError = true });
             process.StandardInput.Write(sql.ToString());

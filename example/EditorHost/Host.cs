@@ -215,8 +215,8 @@ namespace EditorHost
                 string label = argument.Substring(0, cut), text = cut >= argument.Length ? "" : argument.Substring(cut + 1);
                 var (element, enabled) = Find(label, element => element switch
                 {
-                    TextField field => new[] { field.label, field.name, nameof(TextField) },
-                    PopupField<string> popup => new[] { popup.label, popup.name, nameof(DropdownField) },
+                    TextField field => new[] { field.label, field.name, Heading(field), nameof(TextField) },
+                    PopupField<string> popup => new[] { popup.label, popup.name, Heading(popup), nameof(DropdownField) },
                     Foldout foldout => new[] { foldout.text, foldout.name },
                     _ => Array.Empty<string>(),
                 });
@@ -233,6 +233,14 @@ namespace EditorHost
                 }
             }
             return "not found: " + target;
+        }
+
+        /// <summary>The heading label just above a field, which reads as its label on screen.</summary>
+        private static string Heading(VisualElement field)
+        {
+            var siblings = field.parent?.Children().ToList();
+            int index = siblings?.IndexOf(field) ?? -1;
+            return index > 0 && siblings[index - 1].GetType() == typeof(Label) ? ((Label)siblings[index - 1]).text : null;
         }
 
         /// <summary>Calls the Project window's item callback for every folder and prints what it draws.</summary>
