@@ -151,7 +151,8 @@ namespace IxbeTix.BoothLibraryUnity.Editor
             try
             {
                 Exception failure = finished.Exception?.GetBaseException();
-                if (finished.IsCanceled || failure is OperationCanceledException) run.Cancelled = true;
+                // Stop pressed after the scan ended but before it was applied still applies nothing.
+                if (finished.IsCanceled || failure is OperationCanceledException || cancellation.IsCancellationRequested) run.Cancelled = true;
                 else if (failure != null) run.error = failure.Message;
                 else Apply(run, finished.Result);
             }
