@@ -66,23 +66,36 @@ namespace IxbeTix.BoothLibraryUnity.Editor
         {
             CatalogActivation.RequireActive();
             if (Running) return;
-            List<string> roots = ExistingAssetsScanRoots.Load().roots ?? new List<string>();
-            // Old library locations hold the same b<id> folders as the catalog's.
-            List<ExistingAssetsScanItem> products = BoothCatalogReader.Read(BoothCatalogReader.ConfiguredPath).Select(item => new ExistingAssetsScanItem
-            {
-                productId = item.id,
-                name = item.name,
-                folder = item.localFolderPath,
-                catalogItem = item,
-                additionalFolders = roots.Where(root => !string.IsNullOrEmpty(root)).Select(root => Path.Combine(root, "b" + item.id)).ToList()
-            }).ToList();
-            var present = new HashSet<string>(AssetDatabase.FindAssets(string.Empty, new[] { "Assets" }).Where(guid =>
-            {
-                string path = AssetDatabase.GUIDToAssetPath(guid);
-                return !AssetDatabase.IsValidFolder(path) && !path.StartsWith(ThumbnailFolder, StringComparison.OrdinalIgnoreCase);
-            }), StringComparer.OrdinalIgnoreCase);
+            List<ExistingAssetsScanItem> products;
+            HashSet<string> present;
             var linked = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
-            foreach (AssetProductLink link in AssetLinkStore.Links) linked[link.assetGuid] = link.productId;
+            try
+            {
+                List<string> roots = ExistingAssetsScanRoots.Load().roots ?? new List<string>();
+                // Old library locations hold the same b<id> folders as the catalog's.
+                products = BoothCatalogReader.Read(BoothCatalogReader.ConfiguredPath).Select(item => new ExistingAssetsScanItem
+                {
+                    productId = item.id,
+                    name = item.name,
+                    folder = item.localFolderPath,
+                    catalogItem = item,
+                    additionalFolders = roots.Where(root => !string.IsNullOrEmpty(root)).Select(root => Path.Combine(root, "b" + item.id)).ToList()
+                }).ToList();
+                present = new HashSet<string>(AssetDatabase.FindAssets(string.Empty, new[] { "Assets" }).Where(guid =>
+                {
+                    string path = AssetDatabase.GUIDToAssetPath(guid);
+                    return !AssetDatabase.IsValidFolder(path) && !path.StartsWith(ThumbnailFolder, StringComparison.OrdinalIgnoreCase);
+                }), StringComparer.OrdinalIgnoreCase);
+                foreach (AssetProductLink link in AssetLinkStore.Links) linked[link.assetGuid] = link.productId;
+            }
+            catch (Exception error)
+            {
+                // An unreadable catalog or link file ends the run before it starts; Summary says why.
+                current = new AutomaticLinkExecution { error = error.Message };
+                undone = null;
+                RaiseChanged();
+                return;
+            }
             if (retry && cache != null && operationId != null) cache.RetryFailures();
             else
             {
