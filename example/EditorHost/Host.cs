@@ -207,8 +207,6 @@ namespace EditorHost
         /// <summary>A field by its label, name or type; a popup takes one of its choices.</summary>
         private static string Set(string argument)
         {
-            int split = argument.LastIndexOf(' ');
-            string target = split < 0 ? argument : argument.Substring(0, split), value = split < 0 ? "" : argument.Substring(split + 1);
             // A label or name may hold spaces: try the longest label first.
             for (int cut = argument.Length; cut > 0; cut = argument.LastIndexOf(' ', cut - 1))
             {
@@ -232,7 +230,7 @@ namespace EditorHost
                     case Foldout foldout: foldout.value = text == "true" || text == "open"; return "";
                 }
             }
-            return "not found: " + target;
+            return "not found: " + argument;
         }
 
         /// <summary>The heading label just above a field, which reads as its label on screen.</summary>

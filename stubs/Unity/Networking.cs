@@ -94,12 +94,23 @@ namespace UnityStandIn
         /// <summary>One editor tick: posted work, then delayCall (taken whole, as Unity does), update, schedule.</summary>
         public static void Tick()
         {
-            while (Posted.TryDequeue(out var action)) action();
+            while (Posted.TryDequeue(out var action)) Invoke(action);
             var delayed = UnityEditor.EditorApplication.delayCall;
             UnityEditor.EditorApplication.delayCall = null;
-            delayed?.Invoke();
-            UnityEditor.EditorApplication.update?.Invoke();
+            Invoke(delayed);
+            Invoke(UnityEditor.EditorApplication.update);
             UnityEngine.UIElements.VisualElement.RunScheduled();
+        }
+
+        /// <summary>Each callback on its own: one that throws is logged, as the Editor logs it, and the rest run.</summary>
+        private static void Invoke(Delegate callbacks)
+        {
+            if (callbacks == null) return;
+            foreach (var callback in callbacks.GetInvocationList())
+            {
+                try { callback.DynamicInvoke(); }
+                catch (System.Reflection.TargetInvocationException exception) { UnityEngine.Debug.LogError(exception.InnerException); }
+            }
         }
 
         public static bool Idle => Posted.IsEmpty && Volatile.Read(ref working) == 0 && UnityEditor.EditorApplication.delayCall == null
