@@ -70,6 +70,7 @@ namespace IxbeTix.BoothLibraryUnity.Tests
             File.WriteAllText(broken, "not gzip");
             kit.Run("click Auto link", "wait");
             Assert.Empty(LinkedTo(101));
+            Assert.StartsWith("Linked: 0 products, 0 files · Needs attention: ", AutomaticLinkService.Summary);
             var unreadable = Assert.Single(AutomaticLinkService.Current.issues, issue => issue.kind == "unreadable");
             Assert.True(unreadable.Retryable);
             Assert.Contains("Automatic linking was held because some packages could not be read.", kit.Run("click Details", "show"));

@@ -29,7 +29,11 @@ namespace IxbeTix.BoothLibraryUnity.Tests
     /// </summary>
     internal sealed class Kit
     {
-        public readonly string Root = Path.Combine(Path.GetTempPath(), "asset-notebook-tests", Guid.NewGuid().ToString("N"));
+        private static readonly string RunFolder = Path.Combine(Path.GetTempPath(), "asset-notebook-tests");
+        public readonly string Root = Path.Combine(RunFolder, Guid.NewGuid().ToString("N"));
+
+        /// <summary>The last run's users and projects go when a new run starts.</summary>
+        static Kit() { if (Directory.Exists(RunFolder)) Directory.Delete(RunFolder, true); }
         public string Project => Path.Combine(Root, "project");
         public string Library => Path.Combine(Root, "library");
         public string DatabasePath => BoothCatalogReader.DefaultPath;

@@ -112,11 +112,13 @@ namespace IxbeTix.BoothLibraryUnity.Tests
         {
             var kit = Open();
             kit.Asset("Assets/A/x.prefab", Kit.Guid32(1));
+            kit.Asset("Assets/A/w.prefab", Kit.Guid32(4));
             kit.Asset("Assets/B/y.prefab", Kit.Guid32(2));
             kit.Asset("Assets/B/z.prefab", Kit.Guid32(3));
             FolderLinkStore.Set(AssetDatabase.AssetPathToGUID("Assets/A"), "101", "");
             AssetLinkStore.Assign(new[] { Kit.Guid32(1), Kit.Guid32(2) }, 101, "manual");
             AssetLinkStore.Assign(new[] { Kit.Guid32(3) }, 102, "manual");
+            AssetLinkStore.Assign(new[] { Kit.Guid32(4) }, 103, "manual");
             string menu = kit.Run("menu Window/IxbeTix/Asset Notebook", "click catalog-product-101", "click Open in Assets");
             Assert.Equal("menu item: Assets∕A\nmenu item: Assets∕B∕y.prefab", menu);
             kit.Run("pick Assets/B/y.prefab");
