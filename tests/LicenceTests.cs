@@ -33,6 +33,11 @@ namespace IxbeTix.BoothLibraryUnity.Tests
             Assert.Equal("アセットノートは有効化されていません。", Assert.Throws<InvalidOperationException>(() => AssetLinkStore.Links).Message);
             Assert.Throws<InvalidOperationException>(() => BoothCatalogReader.Read(kit.DatabasePath));
             Assert.Equal("disabled: Assets/IxbeTix/Open product page", kit.Run("menu Assets/IxbeTix/Open product page"));
+            // Preferences that cannot be read are reported as such, not as a missing activation.
+            string preferences = System.IO.Path.Combine(kit.Root, "user", "UnityStandIn", "EditorPrefs.json");
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(preferences));
+            System.IO.File.WriteAllText(preferences, "{ damaged");
+            Assert.StartsWith("アセットノートの有効化情報を読めません: ", Assert.Throws<InvalidOperationException>(() => AssetLinkStore.Links).Message);
         }
 
         [Fact]
