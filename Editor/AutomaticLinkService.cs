@@ -202,14 +202,6 @@ namespace IxbeTix.BoothLibraryUnity.Editor
             BoothCatalogWindow.RefreshOpenWindow();
         }
 
-        private static void RaiseChanged()
-        {
-            if (Changed == null) return;
-            foreach (Action listener in Changed.GetInvocationList())
-            {
-                try { listener(); }
-                catch (Exception exception) { Debug.LogWarning(L.ProductName + ": " + exception.Message); }
-            }
-        }
+        private static void RaiseChanged() { L.Raise(Changed); }
     }
 }

@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using UnityEditor;
-using UnityEngine;
 
 namespace IxbeTix.BoothLibraryUnity.Editor
 {
@@ -108,16 +107,6 @@ namespace IxbeTix.BoothLibraryUnity.Editor
                 return string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(key)).Select(value => value.ToString("x2")));
         }
 
-        private static void RaiseChanged()
-        {
-            if (Changed == null) return;
-            // Each listener runs on its own, as in L.SetLanguage, so one failing window does not
-            // keep the others on the old state.
-            foreach (Action listener in Changed.GetInvocationList())
-            {
-                try { listener(); }
-                catch (Exception exception) { Debug.LogWarning(L.ProductName + ": " + exception.Message); }
-            }
-        }
+        private static void RaiseChanged() { L.Raise(Changed); }
     }
 }

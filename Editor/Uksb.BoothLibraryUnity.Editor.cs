@@ -118,15 +118,20 @@ namespace IxbeTix.BoothLibraryUnity.Editor
             // session keeps its previous language.
             EditorPrefs.SetInt(LanguagePreferenceKey, choice);
             languageChoice = choice;
-            if (Changed != null)
+            Raise(Changed);
+        }
+
+        /// <summary>
+        /// Each listener runs on its own so that one that throws only logs a warning and does not
+        /// stop the rest from repainting.
+        /// </summary>
+        internal static void Raise(Action listeners)
+        {
+            if (listeners == null) return;
+            foreach (Action listener in listeners.GetInvocationList())
             {
-                // Each listener runs on its own so that one that throws only logs a warning and
-                // does not stop the rest from repainting.
-                foreach (Action listener in Changed.GetInvocationList())
-                {
-                    try { listener(); }
-                    catch (Exception exception) { Debug.LogWarning(ProductName + ": " + exception.Message); }
-                }
+                try { listener(); }
+                catch (Exception exception) { Debug.LogWarning(ProductName + ": " + exception.Message); }
             }
         }
 
