@@ -42,7 +42,6 @@ namespace IxbeTix.BoothLibraryUnity.Editor
     {
         /// <summary>Package reads per run; the rest is deferred to Continue/Retry, which reuse the cache.</summary>
         private const int ReadLimit = 400;
-        private const string ThumbnailFolder = "Assets/IxbeTix/BoothLibraryUnity/Thumbnails/";
         private static AutomaticLinkExecution current;
         private static Task<ExistingAssetsPreview> scan;
         private static CancellationTokenSource cancellation;
@@ -84,7 +83,7 @@ namespace IxbeTix.BoothLibraryUnity.Editor
                 present = new HashSet<string>(AssetDatabase.FindAssets(string.Empty, new[] { "Assets" }).Where(guid =>
                 {
                     string path = AssetDatabase.GUIDToAssetPath(guid);
-                    return !AssetDatabase.IsValidFolder(path) && !path.StartsWith(ThumbnailFolder, StringComparison.OrdinalIgnoreCase);
+                    return !AssetDatabase.IsValidFolder(path) && !path.StartsWith(ThumbnailCache.AssetFolder + "/", StringComparison.OrdinalIgnoreCase);
                 }), StringComparer.OrdinalIgnoreCase);
                 foreach (AssetProductLink link in AssetLinkStore.Links) linked[link.assetGuid] = link.productId;
             }

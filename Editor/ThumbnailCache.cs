@@ -11,7 +11,7 @@ namespace IxbeTix.BoothLibraryUnity.Editor
     /// </summary>
     internal static class ThumbnailCache
     {
-        private const string AssetFolder = "Assets/IxbeTix/BoothLibraryUnity/Thumbnails";
+        internal const string AssetFolder = "Assets/IxbeTix/BoothLibraryUnity/Thumbnails";
         private static string CacheFolder
         { get { return Path.Combine(Path.GetDirectoryName(StateFiles.GlobalTagPath), "thumbnails"); } }
         private static string ProjectRoot { get { return Directory.GetParent(Application.dataPath).FullName; } }

@@ -42,23 +42,27 @@ namespace IxbeTix.BoothLibraryUnity.Tests
         /// <summary>Another Unity project of the same user, as the Editor opens it.</summary>
         public EditorHost.Host OpenProject(string directory)
         {
+            CloseProject();
+            return new EditorHost.Host(directory);
+        }
+
+        /// <summary>The Editor closing a project: its windows and the stores' loaded files.</summary>
+        private static void CloseProject()
+        {
             foreach (var window in Resources.FindObjectsOfTypeAll<EditorWindow>()) window.Close();
             Reset(typeof(AssetLinkStore), "state", "folderProducts", "wholeFolderOwnership");
             Reset(typeof(FolderLinkStore), "current");
             Reset(typeof(ImportSetup), "state");
-            return new EditorHost.Host(directory);
         }
 
         public Kit(bool active = true)
         {
             UnityStandIn.MainLoop.Wait(TimeSpan.FromSeconds(5));
-            foreach (var window in Resources.FindObjectsOfTypeAll<EditorWindow>()) window.Close();
+            CloseProject();
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "user"));
             Directory.CreateDirectory(Path.Combine(Root, "user"));
             Directory.CreateDirectory(Library);
-            Reset(typeof(AssetLinkStore), "state", "folderProducts", "wholeFolderOwnership");
-            Reset(typeof(FolderLinkStore), "current");
-            Reset(typeof(ImportSetup), "state", "busy", "stopping", "activeProductId", "activeRequest");
+            Reset(typeof(ImportSetup), "busy", "stopping", "activeProductId", "activeRequest");
             Reset(typeof(AutomaticLinkService), "current", "scan", "cancellation", "cache", "operationId", "undone");
             Reset(typeof(CatalogActivation), "active", "configuredHash");
             typeof(L).GetField("languageChoice", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, -2);
