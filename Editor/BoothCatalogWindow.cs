@@ -1586,7 +1586,7 @@ namespace IxbeTix.BoothLibraryUnity.Editor
                         if (index < 0) return;
                         // Confirmation is asked only when the assets are already linked to a
                         // different product.
-                        if (existingIds.Count > 0 && !existingIds.Contains(options[index].id) &&
+                        if (existingIds.Any(id => id != options[index].id) &&
                             !EditorUtility.DisplayDialog(L.T("紐づけの変更", "Change link"), L.T("既存の商品の紐づけを変更しますか？", "Change the existing product link?"), L.T("変更する", "Change"), L.T("戻る", "Cancel")))
                             return;
                         ImportSetup.Confirm(captured, options[index]);

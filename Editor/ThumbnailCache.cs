@@ -39,8 +39,9 @@ namespace IxbeTix.BoothLibraryUnity.Editor
             { throw new IOException("BOOTH画像キャッシュを読めません: " + exception.Message, exception); }
             var texture = new Texture2D(2, 2, TextureFormat.RGBA32, false) { hideFlags = HideFlags.HideAndDontSave };
             if (texture.LoadImage(bytes)) return texture;
+            // A file that does not decode counts as no cache, so the image is downloaded again.
             UnityEngine.Object.DestroyImmediate(texture);
-            throw new IOException("BOOTH画像キャッシュを読めません: " + "商品画像を読み取れません。");
+            return null;
         }
 
         public static string AssetPathFor(long id)

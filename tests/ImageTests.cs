@@ -47,6 +47,22 @@ namespace IxbeTix.BoothLibraryUnity.Tests
         }
 
         [Fact]
+        public void ADamagedCachedDownloadIsDownloadedAgainForTheListAndTheSave()
+        {
+            using var server = new ImageServer();
+            var kit = Linked(server, out _);
+            kit.Wait();
+            Kit.Window<BoothCatalogWindow>().Close();
+            File.WriteAllText(ThumbnailCache.PathFor(101), "damaged");
+            kit.Run("menu Window/IxbeTix/Asset Notebook", "wait");
+            Assert.Contains("#catalog-product-101\n        Image (4x3)", kit.Show());
+            File.WriteAllText(ThumbnailCache.PathFor(101), "damaged");
+            kit.Run("click catalog-product-101", "click Link selected folder to this product", "wait");
+            Assert.Equal("saved", ImportSetup.Find(101).status);
+            Assert.Equal(3, server.HitsFor("101.png"));
+        }
+
+        [Fact]
         public void AnUrlThatServesNoImageFailsWithRetry()
         {
             using var server = new ImageServer();

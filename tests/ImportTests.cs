@@ -54,6 +54,22 @@ namespace IxbeTix.BoothLibraryUnity.Tests
         }
 
         [Fact]
+        public void LinkingAReviewEntryAsksBeforeMovingAnotherProductsLink()
+        {
+            var kit = new Kit();
+            kit.Catalog(new Product(101, "Hair"), new Product(102, "Dress"), new Product(103, "Tool"));
+            kit.Run("menu Window/IxbeTix/Asset Notebook");
+            kit.Run("import " + Kit.UnityPackage(Path.Combine(kit.Library, "b101", "v2", "Hair.unitypackage"), (Kit.Guid32(1), "Assets/Hair/a.prefab"), (Kit.Guid32(2), "Assets/Hair/b.mat")));
+            kit.Run("import " + Kit.UnityPackage(Path.Combine(kit.Library, "b102", "Dress.unitypackage"), (Kit.Guid32(3), "Assets/Dress/c.prefab")));
+            var combo = new[] { (Kit.Guid32(2), "Assets/Hair/b.mat"), (Kit.Guid32(3), "Assets/Dress/c.prefab") };
+            Kit.UnityPackage(Path.Combine(kit.Library, "b103", "Combo.unitypackage"), combo);
+            kit.Run("import " + Kit.UnityPackage(Path.Combine(kit.Library, "b102", "Combo.unitypackage"), combo));
+            kit.Run("click Review product links (1)", "answer no", "click Link to selected product");
+            Assert.Equal(101, AssetLinkStore.Links.Single(link => link.assetGuid == Kit.Guid32(2)).productId);
+            Assert.Single(AssetLinkStore.Pending);
+        }
+
+        [Fact]
         public void PackageWithoutASameNamedSourceLinksNothing()
         {
             var kit = Catalog();

@@ -62,6 +62,17 @@ namespace IxbeTix.BoothLibraryUnity.Tests
         }
 
         [Fact]
+        public void FolderLinksWindowFindsAProjectRelativeImageFromTheProjectFolder()
+        {
+            var kit = Open();
+            kit.Asset("Assets/Pack/a.txt", Kit.Guid32(1));
+            kit.Asset("Assets/IxbeTix/BoothLibraryUnity/Thumbnails/101.png", Kit.Guid32(2), Kit.Png());
+            kit.Run("select Assets/Pack", "menu Window/IxbeTix/Asset Notebook Folder links", "set Product ID 101",
+                "set Product image Assets/IxbeTix/BoothLibraryUnity/Thumbnails/101.png", "click Save");
+            Assert.Contains("Saved.", kit.Show());
+        }
+
+        [Fact]
         public void ProjectOverlayDrawsTheLinkedImageAndCountsMixedFolders()
         {
             var kit = Open();

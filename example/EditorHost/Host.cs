@@ -27,6 +27,8 @@ namespace EditorHost
         {
             Application.dataPath = Path.Combine(projectDir, "Assets");
             AssetDatabase.Refresh();
+            // The Editor runs in the project folder; the package reads project-relative paths from it.
+            Directory.SetCurrentDirectory(projectDir);
             Load();
         }
 
