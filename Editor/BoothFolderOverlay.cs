@@ -17,6 +17,8 @@ namespace IxbeTix.BoothLibraryUnity.Editor
         static BoothFolderOverlay()
         {
             CatalogActivation.Changed += UpdateSubscription;
+            // Hidden textures outlive a script reload, which resets Images; they are destroyed first.
+            AssemblyReloadEvents.beforeAssemblyReload += ClearImageCache;
             UpdateSubscription();
         }
 

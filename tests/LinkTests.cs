@@ -87,6 +87,9 @@ namespace IxbeTix.BoothLibraryUnity.Tests
             string drawn = kit.Run("project");
             Assert.Contains("Assets/Linked: image  5x5 at 72px, image Folder Icon 16x16", drawn);
             Assert.Contains("Assets/Mixed: label 2", drawn);
+            // The drawn image is hidden and cached; a script reload must not leave it loaded.
+            kit.Run("recompile");
+            Assert.Empty(Resources.FindObjectsOfTypeAll<Texture2D>());
         }
 
         [Fact]

@@ -106,6 +106,7 @@ namespace EditorHost
                     case "windowmenu": return WindowMenu();
                     case "pick": return Pick(argument);
                     case "focus": return Focus(argument);
+                    case "recompile": EditorUtility.RequestScriptReload(); return "";
                     case "wait": return MainLoop.Wait(TimeSpan.FromSeconds(60)) ? "" : "still busy";
                     default: return "unknown command: " + command;
                 }

@@ -75,7 +75,8 @@ namespace UnityEditor
     public static class AssemblyReloadEvents
     {
         public delegate void AssemblyReloadCallback();
-        public static event AssemblyReloadCallback beforeAssemblyReload { add { } remove { } }
+        public static event AssemblyReloadCallback beforeAssemblyReload;
+        internal static void RaiseBeforeAssemblyReload() { beforeAssemblyReload?.Invoke(); }
     }
 
     public static class Selection
@@ -101,6 +102,8 @@ namespace UnityEditor
         public static string OpenFilePanelWithFilters(string title, string directory, string[] filters) { return Host.NextPath(title); }
         public static string OpenFolderPanel(string title, string folder, string defaultName) { return Host.NextPath(title); }
         public static void FocusProjectWindow() { }
+        /// <summary>The stand-in cannot unload the package: it tells it, as the Editor does before a reload, and no more.</summary>
+        public static void RequestScriptReload() { AssemblyReloadEvents.RaiseBeforeAssemblyReload(); }
     }
 
     public static class EditorGUIUtility

@@ -21,12 +21,15 @@ namespace UnityEngine
 
     public class Object
     {
+        /// <summary>Hidden, unsaved objects stay loaded until destroyed, across script reloads too.</summary>
+        internal static readonly HashSet<Object> Kept = new HashSet<Object>();
+        private HideFlags flags;
         public string name;
-        public HideFlags hideFlags;
+        public HideFlags hideFlags { get => flags; set { flags = value; if (value == HideFlags.HideAndDontSave && !Destroyed) Kept.Add(this); } }
         /// <summary>The asset this object was loaded from; AssetDatabase.GetAssetPath reads it.</summary>
         internal string assetPath;
         public bool Destroyed { get; private set; }
-        public static void DestroyImmediate(Object value) { if (value != null) value.Destroyed = true; }
+        public static void DestroyImmediate(Object value) { if (value != null) { value.Destroyed = true; Kept.Remove(value); } }
     }
 
     public class ScriptableObject : Object { }
@@ -147,9 +150,9 @@ namespace UnityEngine
 
     public static class Resources
     {
-        /// <summary>The open editor windows are the only live objects the package asks for.</summary>
+        /// <summary>The open editor windows and the hidden objects not yet destroyed, the live objects the package asks for.</summary>
         public static T[] FindObjectsOfTypeAll<T>() where T : Object
-        { return UnityEditor.EditorWindow.Open.OfType<T>().ToArray(); }
+        { return UnityEditor.EditorWindow.Open.OfType<T>().Concat(Object.Kept.OfType<T>()).ToArray(); }
     }
 
     /// <summary>
