@@ -533,7 +533,7 @@ namespace IxbeTix.BoothLibraryUnity.Editor
                 return;
             // The thumbnail side is the column height less 224 px, clamped to 80–204. For example,
             // a 404 px column gives 180, a 250 px column gives 80 and a 600 px column gives 204.
-            var imageSide = Mathf.Clamp((float)detailHost.layout.height - 224f, 80f, 204f);
+            var imageSide = Mathf.Clamp(detailHost.layout.height - 224f, 80f, 204f);
             thumbnailFrame.style.height = imageSide;
             thumbnailImage.style.width = imageSide;
             thumbnailImage.style.height = imageSide;

@@ -109,7 +109,7 @@ namespace IxbeTix.BoothLibraryUnity.Editor
             {
                 // Prefers the image exported into the project, then the cache; productId 0 gives
                 // no path, so nothing is drawn.
-                thumbnailPath = !productId.Equals(0) ? ThumbnailCache.HasAsset(productId)
+                thumbnailPath = productId != 0 ? ThumbnailCache.HasAsset(productId)
                     ? Path.Combine(Directory.GetParent(Application.dataPath).FullName, ThumbnailCache.AssetPathFor(productId))
                     : ThumbnailCache.PathFor(productId) : null;
             }
@@ -361,7 +361,7 @@ namespace IxbeTix.BoothLibraryUnity.Editor
 
         private void SaveLink()
         {
-            string id = (idField.value == null ? "" : idField.value.Trim());
+            string id = idField.value == null ? "" : idField.value.Trim();
             string image = imageField.value == null ? "" : imageField.value.Trim();
             if (!System.Text.RegularExpressions.Regex.IsMatch(id, "^[0-9]+$"))
             {

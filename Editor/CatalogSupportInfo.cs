@@ -86,10 +86,10 @@ namespace IxbeTix.BoothLibraryUnity.Editor
         /// </summary>
         internal static string SafeOS(string family, string version, string architecture)
         {
-            string family_name = family == "Windows" || family == "Linux" || family == "MacOSX" ? family : "Unknown";
-            string os_version = version != null && version.Length <= 32 && Regex.IsMatch(version, @"\A[0-9]{1,9}(\.[0-9]{1,9}){1,3}\z", RegexOptions.CultureInvariant) ? version : "Unknown";
+            string familyName = family == "Windows" || family == "Linux" || family == "MacOSX" ? family : "Unknown";
+            string osVersion = version != null && version.Length <= 32 && Regex.IsMatch(version, @"\A[0-9]{1,9}(\.[0-9]{1,9}){1,3}\z", RegexOptions.CultureInvariant) ? version : "Unknown";
             string cpu = architecture == "X64" || architecture == "X86" || architecture == "Arm64" || architecture == "Arm" ? architecture : "Unknown";
-            return family_name + " " + os_version + " (" + cpu + ")";
+            return familyName + " " + osVersion + " (" + cpu + ")";
         }
 
         internal static string BuildText(CatalogPackageVersion version, string unityVersion, string osFamily, string osVersion, string architecture, bool japanese)
