@@ -448,12 +448,11 @@ namespace IxbeTix.BoothLibraryUnity.Editor
             controls.Add(new Label("Language"));
             foreach (bool isJapanese in new[] { true, false })
             {
-                bool targetJapanese = isJapanese;
                 Button choice = new Button(() =>
                 {
                     // If saving the language fails, the message is shown in this window; the UI
                     // language is not rebuilt from here.
-                    try { L.SetLanguage(targetJapanese); }
+                    try { L.SetLanguage(isJapanese); }
                     catch
                     {
                         languageFeedback.text = L.T(
@@ -1541,7 +1540,6 @@ namespace IxbeTix.BoothLibraryUnity.Editor
             // this view.
             foreach (var pending in AssetLinkStore.Pending.ToArray())
             {
-                PendingMatch captured = pending;
                 var block = new VisualElement { style = { marginBottom = 14f } };
                 detail.Add(block);
                 block.Add(new Label(DisplayText(Path.GetFileName(pending.packageName))));
@@ -1581,7 +1579,7 @@ namespace IxbeTix.BoothLibraryUnity.Editor
                     block.Add(openFeedback);
                     var button = new Button(() =>
                     {
-                        if (captured.assetGuids.Count == 0) return;
+                        if (pending.assetGuids.Count == 0) return;
                         int index = labels.IndexOf(choice.value);
                         if (index < 0) return;
                         // Confirmation is asked only when the assets are already linked to a
@@ -1589,7 +1587,7 @@ namespace IxbeTix.BoothLibraryUnity.Editor
                         if (existingIds.Any(id => id != options[index].id) &&
                             !EditorUtility.DisplayDialog(L.T("紐づけの変更", "Change link"), L.T("既存の商品の紐づけを変更しますか？", "Change the existing product link?"), L.T("変更する", "Change"), L.T("戻る", "Cancel")))
                             return;
-                        ImportSetup.Confirm(captured, options[index]);
+                        ImportSetup.Confirm(pending, options[index]);
                         RefreshList();
                         ShowPending();
                     })
@@ -1597,9 +1595,9 @@ namespace IxbeTix.BoothLibraryUnity.Editor
                         text = L.T("選んだ商品に紐づける", "Link to selected product"),
                         name = "confirm-pending-product"
                     };
-                    button.SetEnabled(captured.assetGuids.Count > 0);
+                    button.SetEnabled(pending.assetGuids.Count > 0);
                     block.Add(button);
-                    if (captured.assetGuids.Count == 0)
+                    if (pending.assetGuids.Count == 0)
                         block.Add(new Label(L.T("対象のAssetsがないため、商品閲覧のみできます。", "There are no target Assets; product details can still be viewed.")) { style = { whiteSpace = WhiteSpace.Normal } });
                 }
                 else
@@ -1621,7 +1619,7 @@ namespace IxbeTix.BoothLibraryUnity.Editor
                             "Remove this item from review? Asset files remain, and no product link is created."),
                         L.T("外す", "Remove"), L.T("戻る", "Cancel")))
                         return;
-                    AssetLinkStore.Dismiss(captured);
+                    AssetLinkStore.Dismiss(pending);
                     RefreshList();
                     ShowPending();
                 })
@@ -1892,12 +1890,11 @@ namespace IxbeTix.BoothLibraryUnity.Editor
                 detail.Add(tags);
                 foreach (string tag in item.tags.Distinct().OrderBy(value => value, StringComparer.OrdinalIgnoreCase))
                 {
-                    string captured = tag;
                     var button = new Button(() =>
                     {
                         // Local view filter only; never writes BOOTH account data.
-                        tagSearchTerm = captured;
-                        filterTagSearch?.SetValueWithoutNotify(captured);
+                        tagSearchTerm = tag;
+                        filterTagSearch?.SetValueWithoutNotify(tag);
                         RefreshList();
                     })
                     { text = DisplayText(tag) };
@@ -1922,12 +1919,11 @@ namespace IxbeTix.BoothLibraryUnity.Editor
             detail.Add(ownedTagRow);
             foreach (string tag in ownedTags)
             {
-                string captured = tag;
                 Button button = new Button(() =>
                 {
                     try
                     {
-                        UnityTagStore.Remove(item.id, captured);
+                        UnityTagStore.Remove(item.id, tag);
                         ShowDetail();
                         RefreshList();
                     }
@@ -2029,10 +2025,9 @@ namespace IxbeTix.BoothLibraryUnity.Editor
             var menu = new GenericMenu();
             foreach (string path in folders)
             {
-                string captured = path;
                 // GenericMenu treats '/' as a submenu separator. A look-alike slash keeps each
                 // path as one flat menu entry.
-                menu.AddItem(new GUIContent(path.Replace('/', '∕')), false, () => SelectAsset(captured));
+                menu.AddItem(new GUIContent(path.Replace('/', '∕')), false, () => SelectAsset(path));
             }
             menu.ShowAsContext();
         }

@@ -102,7 +102,7 @@ namespace IxbeTix.BoothLibraryUnity.Editor
                     row.Add(new TextField { value = root, isReadOnly = true, style = { flexGrow = 1 } });
                     // Removes every root that equals this one under ordinal, case-sensitive
                     // comparison.
-                    var captured = root; row.Add(new Button(() => SaveLocations(roots.roots.Where(value => value != captured).ToList())) { text = "×", tooltip = L.T("保存先を外す", "Remove location") });
+                    row.Add(new Button(() => SaveLocations(roots.roots.Where(value => value != root).ToList())) { text = "×", tooltip = L.T("保存先を外す", "Remove location") });
                     locations.Add(row);
                 }
                 // A cancelled folder panel returns an empty path and nothing is saved. A root that
