@@ -419,7 +419,7 @@ namespace IxbeTix.BoothLibraryUnity.Editor
                 // The target must be a non-folder asset under Assets/ and outside the add-on's
                 // Thumbnails folder. A GUID that no longer resolves has an empty path and fails
                 // this check.
-                if (!path.StartsWith("Assets/", StringComparison.OrdinalIgnoreCase) || path.StartsWith("Assets/IxbeTix/BoothLibraryUnity/Thumbnails/", StringComparison.OrdinalIgnoreCase) || AssetDatabase.IsValidFolder(path))
+                if (!path.StartsWith("Assets/", StringComparison.OrdinalIgnoreCase) || path.StartsWith(ThumbnailCache.AssetFolder + "/", StringComparison.OrdinalIgnoreCase) || AssetDatabase.IsValidFolder(path))
                     throw new InvalidOperationException("一括連携の対象がAssets内にありません。再走査してください。");
                 AssetProductLink existing;
                 if (current.TryGetValue(link.assetGuid, out existing))
